@@ -17,6 +17,8 @@ namespace EvbeDex.Bootloader
         DetectNothing = 0x0a,
         DetectFailed,
         DetectDevice,
+        NotCheck,
+        Aborted,
         #endregion //Detection
 
         #region Parsing

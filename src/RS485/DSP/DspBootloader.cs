@@ -392,7 +392,7 @@ namespace EvbeDex.Bootloader.RS485.DSP
             IsProcedureRunning = false;
             currScriptType = ScriptType.Idle;
 
-            CompleteRunWorkCallback(ProcedureType.CheckDevice, isPass ? BootloadResult.CheckDevicePass : BootloadResult.CheckDeviceNoAck);
+            CompleteRunWorkCallback(ProcedureType.CheckDevice, isPass ? BootloadResult.DetectDevice : BootloadResult.DetectNothing);
         }
 
         private bool VerifyFileName(string filePath)
@@ -835,7 +835,7 @@ namespace EvbeDex.Bootloader.RS485.DSP
 
             ChangeProcedureProgressCallback(ProcedureType.Upload, 0);
             ChangeUploadInformationCallback(0, 0);
-            CompleteRunWorkCallback(ProcedureType.Upload, isPass ? BootloadResult.UploadSuccess : BootloadResult.UploadFailed);
+            CompleteRunWorkCallback(ProcedureType.Upload, isPass ? BootloadResult.Uploaded : BootloadResult.UploadFailed);
         }
 
         private bool SerachMemoryBlock(Dictionary<long, MemoryBlockContent> memDict, long address, ref int dictIndex, out MemoryBlockContent memBlock)

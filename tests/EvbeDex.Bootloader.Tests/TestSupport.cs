@@ -1,0 +1,121 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using EvbeDex.Bootloader;
+using EvbeDex.Bootloader.RS485;
+using EvbeDex.Bootloader.RS485.Communication;
+using Xunit;
+
+// The bootloaders are shared by every RS485Bootloader, so the tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace EvbeDex.Bootloader.Tests
+{
+    /// <summary>An RS485Bootloader joined as a caller joins it, with everything it reports.</summary>
+    internal sealed class Session
+    {
+        public readonly RS485Bootloader Bootloader = new RS485Bootloader();
+        public readonly SyncSerialPort Port = new SyncSerialPort();
+        public readonly List<string[]> ParsedHex = new List<string[]>();
+        private readonly List<(ProcedureType Type, BootloadResult Result)> results = new List<(ProcedureType, BootloadResult)>();
+        private readonly StringBuilder messages = new StringBuilder();
+
+        public Session(DeviceType deviceType, string portName = null)
+        {
+            if (portName != null)
+                this.Port.Open(portName, 115200);
+            this.Bootloader.AssignComPort(this.Port);
+            this.Bootloader.SetBootloaderType(deviceType);
+            this.Bootloader.MessageShown += (sender, message) => { lock (this.messages) this.messages.Append(message); };
+            this.Bootloader.HexParsed += (sender, records) => this.ParsedHex.Add(records);
+            this.Bootloader.ProcedureCompleted += (sender, procType, result) =>
+            {
+                lock (this.results)
+                {
+                    this.results.Add((procType, result));
+                    Monitor.PulseAll(this.results);
+                }
+            };
+        }
+
+        public string Messages { get { lock (this.messages) return this.messages.ToString(); } }
+
+        public List<(ProcedureType Type, BootloadResult Result)> Results { get { lock (this.results) return this.results.ToList(); } }
+
+        /// <summary>Waits for the first result of procType and returns it.</summary>
+        public BootloadResult WaitFor(ProcedureType procType, int timeoutSeconds = 120)
+        {
+            DateTime end = DateTime.Now.AddSeconds(timeoutSeconds);
+            lock (this.results)
+            {
+                while (!this.results.Any(item => item.Type == procType))
+                {
+                    Assert.True(DateTime.Now < end, "no " + procType + " result; messages: " + this.Messages);
+                    Monitor.Wait(this.results, 200);
+                }
+                return this.results.First(item => item.Type == procType).Result;
+            }
+        }
+    }
+
+    internal static class HexImage
+    {
+        /// <summary>One Intel HEX line with its checksum.</summary>
+        public static string Line(int type, int address, params byte[] data)
+        {
+            byte[] bytes = new byte[] { (byte)data.Length, (byte)(address >> 8), (byte)address, (byte)type }.Concat(data).ToArray();
+            byte checksum = (byte)(-bytes.Sum(item => (int)item));
+            return ":" + Convert.ToHexString(bytes) + checksum.ToString("X2");
+        }
+
+        public static byte[] Bytes(int count, int seed)
+        {
+            return Enumerable.Range(0, count).Select(i => (byte)(i * 7 + seed)).ToArray();
+        }
+
+        /// <summary>
+        /// A DSP image under extended linear address 0x0008: the start pattern and meta block at word
+        /// 0x0000, whose start address is 0x00080010, then the application from word 0x0010.
+        /// </summary>
+        public static string WriteDsp(string directory, byte[] application)
+        {
+            byte[] meta = new byte[27];
+            meta[13] = 0x10;
+            meta[15] = 0x08;
+            byte[] head = new byte[] { 0x7C, 0x0F, 0x4C, 0xF0, 0x21, 0x4A, 0x55 }.Concat(meta).ToArray();
+            List<string> lines = new List<string> { Line(4, 0, 0x00, 0x08) };
+            lines.Add(Line(0, 0x0000, head.Take(16).ToArray()));
+            lines.Add(Line(0, 0x0008, head.Skip(16).Take(16).ToArray()));
+            for (int i = 0; i < application.Length; i += 16)
+            {
+                lines.Add(Line(0, 0x0010 + i / 2, application.Skip(i).Take(16).ToArray()));
+            }
+            lines.Add(":00000001FF");
+            string path = Path.Combine(directory, "DSP_app.hex");
+            File.WriteAllLines(path, lines);
+            return path;
+        }
+
+        /// <summary>A PIC32 image of 30 records under extended linear address 0x1D00 from 0x7000.</summary>
+        public static string WritePic(string directory, string fileName, byte[] application)
+        {
+            List<string> lines = new List<string> { Line(4, 0, 0x1D, 0x00) };
+            for (int i = 0; i < application.Length; i += 16)
+            {
+                lines.Add(Line(0, 0x7000 + i, application.Skip(i).Take(16).ToArray()));
+            }
+            lines.Add(":00000001FF");
+            string path = Path.Combine(directory, fileName);
+            File.WriteAllLines(path, lines);
+            return path;
+        }
+
+        public static string NewDirectory()
+        {
+            return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "evbedex-" + Guid.NewGuid().ToString("N"))).FullName;
+        }
+    }
+}
