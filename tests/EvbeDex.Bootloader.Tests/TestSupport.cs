@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -7,6 +8,7 @@ using System.Threading;
 using EvbeDex.Bootloader;
 using EvbeDex.Bootloader.RS485;
 using EvbeDex.Bootloader.RS485.Communication;
+using EvbeDex.Bootloader.Stubs;
 using Xunit;
 
 // The bootloaders are shared by every RS485Bootloader, so the tests run one at a time.
@@ -18,7 +20,13 @@ namespace EvbeDex.Bootloader.Tests
     internal sealed class Session
     {
         public readonly RS485Bootloader Bootloader = new RS485Bootloader();
-        public readonly SyncSerialPort Port = new SyncSerialPort();
+        /// <summary>
+        /// A pty pair with the stand-in on its far end answers more slowly than a device on an RS485
+        /// line, so the port waits 100 ms for an answer rather than its default 20 ms.
+        /// </summary>
+        public const int SYNC_TIME = 100;
+
+        public readonly SyncSerialPort Port = new SyncSerialPort(SYNC_TIME);
         public readonly List<string[]> ParsedHex = new List<string[]>();
         private readonly List<(ProcedureType Type, BootloadResult Result)> results = new List<(ProcedureType, BootloadResult)>();
         private readonly StringBuilder messages = new StringBuilder();
@@ -29,6 +37,7 @@ namespace EvbeDex.Bootloader.Tests
                 this.Port.Open(portName, 115200);
             this.Bootloader.AssignComPort(this.Port);
             this.Bootloader.SetBootloaderType(deviceType);
+            this.Bootloader.IsCanAgent = false;
             this.Bootloader.MessageShown += (sender, message) => { lock (this.messages) this.messages.Append(message); };
             this.Bootloader.HexParsed += (sender, records) => this.ParsedHex.Add(records);
             this.Bootloader.ProcedureCompleted += (sender, procType, result) =>
@@ -45,7 +54,7 @@ namespace EvbeDex.Bootloader.Tests
 
         public List<(ProcedureType Type, BootloadResult Result)> Results { get { lock (this.results) return this.results.ToList(); } }
 
-        /// <summary>Waits for the first result of procType and returns it.</summary>
+        /// <summary>Waits for the first result of procType not taken yet and takes it.</summary>
         public BootloadResult WaitFor(ProcedureType procType, int timeoutSeconds = 120)
         {
             DateTime end = DateTime.Now.AddSeconds(timeoutSeconds);
@@ -56,8 +65,54 @@ namespace EvbeDex.Bootloader.Tests
                     Assert.True(DateTime.Now < end, "no " + procType + " result; messages: " + this.Messages);
                     Monitor.Wait(this.results, 200);
                 }
-                return this.results.First(item => item.Type == procType).Result;
+                (ProcedureType Type, BootloadResult Result) taken = this.results.First(item => item.Type == procType);
+                this.results.Remove(taken);
+                return taken.Result;
             }
+        }
+    }
+
+    /// <summary>
+    /// A line made of a socat pty pair: the host end for the library, the device end for the
+    /// device stand-in when one is started.
+    /// </summary>
+    internal sealed class Line : IDisposable
+    {
+        public readonly string HostPort;
+        public readonly string DevicePort;
+        public readonly DeviceStandIn Device;
+        private readonly Process socat;
+        private Session session;
+
+        public Line(string standInMode = null, bool hasApplication = true)
+        {
+            string directory = HexImage.NewDirectory();
+            this.HostPort = Path.Combine(directory, "host");
+            this.DevicePort = Path.Combine(directory, "device");
+            this.socat = Process.Start("socat", string.Format("pty,raw,echo=0,link={0} pty,raw,echo=0,link={1}", this.HostPort, this.DevicePort));
+            for (int i = 0; i < 100 && !(File.Exists(this.HostPort) && File.Exists(this.DevicePort)); i++)
+            {
+                Thread.Sleep(50);
+            }
+            if (standInMode != null)
+            {
+                this.Device = new DeviceStandIn(this.DevicePort, standInMode == "dsp", 0x05, 0x21, hasApplication);
+                this.Device.Start();
+            }
+        }
+
+        public Session Join(DeviceType deviceType)
+        {
+            this.session = new Session(deviceType, this.HostPort);
+            return this.session;
+        }
+
+        public void Dispose()
+        {
+            this.session?.Port.Close();
+            this.Device?.Stop();
+            this.socat.Kill();
+            this.socat.WaitForExit();
         }
     }
 
