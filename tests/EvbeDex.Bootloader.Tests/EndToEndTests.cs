@@ -64,12 +64,15 @@ namespace EvbeDex.Bootloader.Tests
                 Assert.True(session.Bootloader.CheckDevice(new DeviceInformation(DeviceType.PIC_CSU, 0x05, 0x21)));
                 Assert.NotEqual(BootloadResult.NotCheck, session.WaitFor(ProcedureType.CheckDevice));
                 Assert.Contains("MCU:  PIC32MX7xx", session.Messages);
+                Assert.Equal("PIC32", session.Bootloader.Name);
             }
         }
 
         [Theory]
         [InlineData("pic", 0, true)]
         [InlineData("pic", 0, false)]
+        [InlineData("dsp", 5, true)]
+        [InlineData("dsp", 5, false)]
         public void CheckAppCodeTellsWhetherTheDeviceHoldsAnApplication(string mode, int deviceTypeIndex, bool hasApplication)
         {
             using (Line line = new Line(mode, hasApplication))
@@ -109,6 +112,7 @@ namespace EvbeDex.Bootloader.Tests
                 {
                     Assert.Contains(identity, session.Messages);
                 }
+                Assert.Equal("DSP", session.Bootloader.Name);
             }
         }
 
@@ -142,6 +146,17 @@ namespace EvbeDex.Bootloader.Tests
                 session.Bootloader.Abort();
                 Assert.Equal(BootloadResult.UploadFailed, session.WaitFor(ProcedureType.Upload));
                 Assert.Contains("Transferring program memory has been aborted!!", session.Messages);
+            }
+        }
+
+        [Fact]
+        public void DspUploadEndsAsFailedWhenNoDeviceAnswers()
+        {
+            using (Line line = new Line())
+            {
+                Session session = StartDspUpload(line, false);
+                Assert.Equal(BootloadResult.UploadFailed, session.WaitFor(ProcedureType.Upload, 30));
+                Assert.False(session.Bootloader.IsProcedureRunning);
             }
         }
 

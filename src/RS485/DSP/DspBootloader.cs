@@ -143,7 +143,7 @@ namespace EvbeDex.Bootloader.RS485.DSP
 
             //Searching available ID for device
             byte devID = 0xFF;
-            while ((DeviceInformation.ParseBy485ID(devID) == null) && (devID != 0))
+            while ((DeviceInformation.ParseBy485ID(devID) != null) && (devID != 0))
             {
                 devID--;
             }
@@ -801,6 +801,8 @@ namespace EvbeDex.Bootloader.RS485.DSP
                                 currScriptType = (currScriptType == ScriptType.CloseBank) ? ScriptType.WaitPowerRestore : ScriptType.Idle;
                                 retry = 0;
                                 prevScriptType = currScriptType;
+                                if (currScriptType == ScriptType.Idle)
+                                    break;
                             }
                         }
                     }
@@ -889,6 +891,7 @@ namespace EvbeDex.Bootloader.RS485.DSP
 
             currScriptType = ScriptType.Idle;
             prevScriptType = ScriptType.Idle;
+            Name = "DSP";
 
 
             startPatternArray = new byte[] { 0x7C, 0x0F, 0x4C, 0xF0, 0x21, 0x4A, 0x55 };

@@ -29,6 +29,7 @@ namespace EvbeDex.Bootloader.RS485.PIC32
 
         public PicBootloader()
         {
+            this.Name = "PIC32";
             this.hexMemory = null;
             this.checkCmdArray = new byte[] { 0xc1 };
             this.csuResetCmdArray = new byte[] { 0xf0, 0x10, 0xfe, 3, 0x00, 0x11, 13, 0, 170, 0, 0 };
