@@ -19,13 +19,13 @@ namespace EvbeDex.Bootloader.Tests
     /// <summary>An RS485Bootloader joined as a caller joins it, with everything it reports.</summary>
     internal sealed class Session
     {
-        public readonly RS485Bootloader Bootloader = new RS485Bootloader();
         /// <summary>
         /// A pty pair with the stand-in on its far end answers more slowly than a device on an RS485
         /// line, so the port waits 100 ms for an answer rather than its default 20 ms.
         /// </summary>
         public const int SYNC_TIME = 100;
 
+        public readonly RS485Bootloader Bootloader = new RS485Bootloader();
         public readonly SyncSerialPort Port = new SyncSerialPort(SYNC_TIME);
         public readonly List<string[]> ParsedHex = new List<string[]>();
         private readonly List<(ProcedureType Type, BootloadResult Result)> results = new List<(ProcedureType, BootloadResult)>();
