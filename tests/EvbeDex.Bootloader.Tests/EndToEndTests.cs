@@ -62,7 +62,7 @@ namespace EvbeDex.Bootloader.Tests
                 Assert.DoesNotContain("MCU:", session.Messages);
 
                 Assert.True(session.Bootloader.CheckDevice(new DeviceInformation(DeviceType.PIC_CSU, 0x05, 0x21)));
-                Assert.NotEqual(BootloadResult.NotCheck, session.WaitFor(ProcedureType.CheckDevice));
+                Assert.Equal(BootloadResult.DetectDevice, session.WaitFor(ProcedureType.CheckDevice));
                 Assert.Contains("MCU:  PIC32MX7xx", session.Messages);
                 Assert.Equal("PIC32", session.Bootloader.Name);
             }

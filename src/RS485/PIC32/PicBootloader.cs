@@ -204,9 +204,10 @@ namespace EvbeDex.Bootloader.RS485.PIC32
             {
                 ShowMessageCallback(string.Format("           Abort: No device detected!!{0}", Environment.NewLine));
             }
+            BootloadResult result = (checkCount == 0) ? BootloadResult.NotCheck : (this.isAbort ? BootloadResult.Aborted : BootloadResult.DetectDevice);
             this.IsProcedureRunning = false;
             this.isAbort = false;
-            CompleteRunWorkCallback(ProcedureType.CheckDevice, (checkCount == 0) ? BootloadResult.NotCheck : BootloadResult.Aborted);
+            CompleteRunWorkCallback(ProcedureType.CheckDevice, result);
         }
 
         private bool ImplementCheckDevice(DeviceType devType, byte devID, bool isShowMsg)
