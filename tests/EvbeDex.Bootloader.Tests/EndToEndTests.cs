@@ -38,6 +38,19 @@ namespace EvbeDex.Bootloader.Tests
                 Assert.True(port.Close());
                 Assert.Equal(new[] { true, false }, states);
             }
+
+            // A reply longer than the port's 512-byte buffer comes back cut to the buffer.
+            using (Line line = new Line())
+            {
+                byte[] reply = HexImage.Bytes(600, 0);
+                line.AnswerEach(reply);
+                SyncSerialPort port = new SyncSerialPort(Session.SYNC_TIME);
+                port.Open(line.HostPort, 115200);
+                byte[] received;
+                Assert.True(port.Send(new byte[] { 0xC1 }, 1, reply.Length, out received));
+                Assert.Equal(reply.Take(512), received);
+                port.Close();
+            }
         }
 
         [Theory]

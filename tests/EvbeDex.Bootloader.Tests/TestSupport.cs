@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Ports;
 using System.Linq;
 using System.Text;
 using System.Threading;
@@ -83,6 +84,7 @@ namespace EvbeDex.Bootloader.Tests
         public readonly DeviceStandIn Device;
         private readonly Process socat;
         private Session session;
+        private SerialPort rawDevice;
 
         public Line(string standInMode = null, bool hasApplication = true)
         {
@@ -107,9 +109,32 @@ namespace EvbeDex.Bootloader.Tests
             return this.session;
         }
 
+        /// <summary>Answers each read on the device end with reply, where no stand-in runs.</summary>
+        public void AnswerEach(byte[] reply)
+        {
+            this.rawDevice = new SerialPort(this.DevicePort, 115200);
+            this.rawDevice.Open();
+            Thread answering = new Thread(() =>
+            {
+                byte[] buffer = new byte[64];
+                try
+                {
+                    while (this.rawDevice.Read(buffer, 0, buffer.Length) > 0)
+                        this.rawDevice.Write(reply, 0, reply.Length);
+                }
+                catch (Exception)
+                {
+                    // The port was closed.
+                }
+            });
+            answering.IsBackground = true;
+            answering.Start();
+        }
+
         public void Dispose()
         {
             this.session?.Port.Close();
+            this.rawDevice?.Close();
             this.Device?.Stop();
             this.socat.Kill();
             this.socat.WaitForExit();

@@ -213,7 +213,8 @@ namespace EvbeDex.Bootloader.RS485.Communication
         private void CopyBuffer(out byte[] receivedBuffer)
         {
             Array.Clear(rxBuffer, 0, RX_BUFFER_LENGTH);
-            int rlen = this.serialPort.Read(rxBuffer, 0, this.serialPort.BytesToRead);
+            int length = (this.serialPort.BytesToRead < RX_BUFFER_LENGTH) ? this.serialPort.BytesToRead : RX_BUFFER_LENGTH;
+            int rlen = this.serialPort.Read(rxBuffer, 0, length);
 
             receivedBuffer = new byte[rlen];
             Array.Copy(rxBuffer, 0, receivedBuffer, 0, rlen);
