@@ -111,6 +111,17 @@ namespace EvbeDex.Bootloader.Tests
                 Assert.Equal(new long[] { 0x7000, 0x7080, 0x7100, 0x7180 }, line.Device.Blocks.Keys);
                 Assert.Equal(padded, line.Device.Blocks.Values.SelectMany(block => block));
             }
+
+            // A device that answers the boot key with a family byte out of range is not taken.
+            using (Line line = new Line())
+            {
+                line.AnswerEach(new byte[] { 0xD6, 0x20 });
+                Session session = line.Join(DeviceType.PIC_CSU);
+                DeviceInformation device = new DeviceInformation(DeviceType.PIC_CSU, 0x05, 0x21);
+                session.Bootloader.ParseHexToMemory(device, HexImage.WritePic(HexImage.NewDirectory(), "CSU_app.hex", PIC_APPLICATION));
+                Assert.True(session.Bootloader.Upload(device));
+                Assert.Equal(BootloadResult.DetectNothing, session.WaitFor(ProcedureType.UploadCheckDevice));
+            }
         }
 
         [Fact]

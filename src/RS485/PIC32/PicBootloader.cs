@@ -272,7 +272,7 @@ namespace EvbeDex.Bootloader.RS485.PIC32
                     {
                         ShowMessageCallback(string.Format("           Err: Wrong answer from device!!" + Environment.NewLine));
                     }
-                    return true;
+                    return false;
                 }
 
                 this.picInfo.Family = ((cpuFamily == 0x4b) || (cpuFamily == 0x6d)) ? "F" : char.ConvertFromUtf32(cpuFamily);
