@@ -157,13 +157,15 @@ namespace EvbeDex.Bootloader.Tests
             }
         }
 
-        [Fact]
-        public void AbortEndsADspUploadAsFailed()
+        [Theory]
+        [InlineData("Data Loading...")]
+        [InlineData("Data Loading...OK!!")] // the data is sent, the bank not yet closed
+        public void AbortEndsADspUploadAsFailed(string abortAfter)
         {
             using (Line line = new Line("dsp"))
             {
                 Session session = StartDspUpload(line, false);
-                for (int i = 0; i < 100 && !session.Messages.Contains("Data Loading..."); i++)
+                for (int i = 0; i < 300 && !session.Messages.Contains(abortAfter); i++)
                 {
                     Thread.Sleep(50);
                 }

@@ -32,6 +32,11 @@ namespace EvbeDex.Bootloader.Tests
             broken.Bootloader.ParseHexToMemory(new DeviceInformation(DeviceType.DSP_PSU, 0x05, 0x21), path);
             Assert.Equal(BootloadResult.ImageFileNotMatch, broken.WaitFor(ProcedureType.HexToMemory, 0));
             Assert.False(broken.Bootloader.IsProcedureRunning);
+
+            File.WriteAllLines(path, new[] { HexImage.Line(0, 0, HexImage.Bytes(32, 1)), ":00000001FF" });
+            Session unmarked = new Session(DeviceType.DSP_PSU);
+            unmarked.Bootloader.ParseHexToMemory(new DeviceInformation(DeviceType.DSP_PSU, 0x05, 0x21), path);
+            Assert.Contains((ProcedureType.HexToMemory, BootloadResult.MemoryAllocationFailed), unmarked.Results);
         }
 
         [Fact]

@@ -480,6 +480,9 @@ namespace EvbeDex.Bootloader.RS485.DSP
                         break;
                 }
 
+                if (!isDone)
+                    return false;
+
                 outcome = new MetaBlockContent();
                 outcome.MetaBlockVersion = string.Format("V{0:X2}.{1:X2}", metaDataArray[1], metaDataArray[0]);
                 outcome.SoftwareVersion = string.Format("V{0:X2}.{1:X2}", metaDataArray[10], metaDataArray[9]);
@@ -799,6 +802,7 @@ namespace EvbeDex.Bootloader.RS485.DSP
                             {
                                 ShowMessageCallback("\r\n           Fail!!\r\n");
                                 currScriptType = (currScriptType == ScriptType.CloseBank) ? ScriptType.WaitPowerRestore : ScriptType.Idle;
+                                upgradeTime = DateTime.Now;
                                 retry = 0;
                                 prevScriptType = currScriptType;
                                 if (currScriptType == ScriptType.Idle)
@@ -837,7 +841,7 @@ namespace EvbeDex.Bootloader.RS485.DSP
 
             ChangeProcedureProgressCallback(ProcedureType.Upload, 0);
             ChangeUploadInformationCallback(0, 0);
-            CompleteRunWorkCallback(ProcedureType.Upload, isPass ? BootloadResult.Uploaded : BootloadResult.UploadFailed);
+            CompleteRunWorkCallback(ProcedureType.Upload, (isPass && isDone) ? BootloadResult.Uploaded : BootloadResult.UploadFailed);
         }
 
         private bool SerachMemoryBlock(Dictionary<long, MemoryBlockContent> memDict, long address, ref int dictIndex, out MemoryBlockContent memBlock)
