@@ -99,11 +99,12 @@ namespace EvbeDex.Bootloader.Tests
         [Fact]
         public void PicUploadWritesTheImageIntoTheDevice()
         {
+            DeviceInformation device = new DeviceInformation(DeviceType.PIC_CSU, 0x05, 0x21);
+            string image = HexImage.WritePic(HexImage.NewDirectory(), "CSU_app.hex", PIC_APPLICATION);
             using (Line line = new Line("pic"))
             {
                 Session session = line.Join(DeviceType.PIC_CSU);
-                DeviceInformation device = new DeviceInformation(DeviceType.PIC_CSU, 0x05, 0x21);
-                session.Bootloader.ParseHexToMemory(device, HexImage.WritePic(HexImage.NewDirectory(), "CSU_app.hex", PIC_APPLICATION));
+                session.Bootloader.ParseHexToMemory(device, image);
                 Assert.True(session.Bootloader.Upload(device));
                 Assert.Equal(BootloadResult.Uploaded, session.WaitFor(ProcedureType.Upload));
 
@@ -117,8 +118,7 @@ namespace EvbeDex.Bootloader.Tests
             {
                 line.AnswerEach(new byte[] { 0xD6, 0x20 });
                 Session session = line.Join(DeviceType.PIC_CSU);
-                DeviceInformation device = new DeviceInformation(DeviceType.PIC_CSU, 0x05, 0x21);
-                session.Bootloader.ParseHexToMemory(device, HexImage.WritePic(HexImage.NewDirectory(), "CSU_app.hex", PIC_APPLICATION));
+                session.Bootloader.ParseHexToMemory(device, image);
                 Assert.True(session.Bootloader.Upload(device));
                 Assert.Equal(BootloadResult.DetectNothing, session.WaitFor(ProcedureType.UploadCheckDevice));
             }
