@@ -587,7 +587,7 @@ namespace EvbeDex.Bootloader.RS485.DSP
             }
         }
 
-        private void UploadImageProcedure(DeviceInformation psuType, long startAddress, Dictionary<long, MemoryBlockContent> memDict)
+        private void UploadImageProcedure(DeviceInformation device, long startAddress, Dictionary<long, MemoryBlockContent> memDict)
         {
             currScriptType = IsCanAgent ? ScriptType.AsignCanAgent : ScriptType.CheckPassword1;
             prevScriptType = IsCanAgent ? ScriptType.AsignCanAgent : ScriptType.CheckPassword1;
@@ -613,7 +613,7 @@ namespace EvbeDex.Bootloader.RS485.DSP
                     case ScriptType.AsignCanAgent:
                         currCommand = Command.Parse(currScriptType);
 
-                        if (RequestFunction(psuType, currCommand, startPatternArray, startPatternArray.Length, out receivedPacket))
+                        if (RequestFunction(device, currCommand, startPatternArray, startPatternArray.Length, out receivedPacket))
                         {
                             currScriptType = ScriptType.CheckPassword1;
                             ShowMessageCallback("Running...");
@@ -625,7 +625,7 @@ namespace EvbeDex.Bootloader.RS485.DSP
                         dictIndex = 0;
                         address = startAddress;
 
-                        if (RequestFunction(psuType, currCommand, startPatternArray, startPatternArray.Length, out receivedPacket))
+                        if (RequestFunction(device, currCommand, startPatternArray, startPatternArray.Length, out receivedPacket))
                         {
                             currScriptType = ScriptType.CheckPassword2;
                             ShowMessageCallback("Pass!!");
@@ -635,7 +635,7 @@ namespace EvbeDex.Bootloader.RS485.DSP
                     case ScriptType.CheckPassword2:
                         currCommand = Command.Parse(currScriptType);
 
-                        if (RequestFunction(psuType, currCommand, stopPatternArray, stopPatternArray.Length, out receivedPacket))
+                        if (RequestFunction(device, currCommand, stopPatternArray, stopPatternArray.Length, out receivedPacket))
                         {
                             currScriptType = ScriptType.Investigate;
                             ShowMessageCallback("Pass!!");
@@ -645,7 +645,7 @@ namespace EvbeDex.Bootloader.RS485.DSP
                     case ScriptType.Investigate:
                         currCommand = Command.Parse(currScriptType);
 
-                        if (RequestFunction(psuType, currCommand, null, 0, out receivedPacket))
+                        if (RequestFunction(device, currCommand, null, 0, out receivedPacket))
                         {
                             currScriptType = ScriptType.SelectBank;
                             ShowMessageCallback("OK!!");
@@ -655,7 +655,7 @@ namespace EvbeDex.Bootloader.RS485.DSP
                     case ScriptType.SelectBank:
                         currCommand = Command.Parse(currScriptType);
 
-                        if (RequestFunction(psuType, currCommand, bankAddressArray, bankAddressArray.Length, out receivedPacket))
+                        if (RequestFunction(device, currCommand, bankAddressArray, bankAddressArray.Length, out receivedPacket))
                         {
                             if (CompareArray(receivedPacket.Payload.ToArray(), bankAddressArray, bankAddressArray.Length))
                             {
@@ -684,7 +684,7 @@ namespace EvbeDex.Bootloader.RS485.DSP
                         }
 
                         byte[] dataArray = currMemoryBlock.Merge();
-                        if (RequestFunction(psuType, currCommand, Command.ReplayDataLoading, dataArray, dataArray.Length, out receivedPacket))
+                        if (RequestFunction(device, currCommand, Command.ReplayDataLoading, dataArray, dataArray.Length, out receivedPacket))
                         {
                             address = receivedPacket.Payload[0] +
                                       (receivedPacket.Payload[1] << 8) +
@@ -720,7 +720,7 @@ namespace EvbeDex.Bootloader.RS485.DSP
                     case ScriptType.CloseBank:
                         currCommand = Command.Parse(currScriptType);
 
-                        if (RequestFunction(psuType, currCommand, dataCountArray, dataCountArray.Length, out receivedPacket))
+                        if (RequestFunction(device, currCommand, dataCountArray, dataCountArray.Length, out receivedPacket))
                         {
                             currScriptType = ScriptType.UpgradeDone;
                             ShowMessageCallback("OK!!");
@@ -730,7 +730,7 @@ namespace EvbeDex.Bootloader.RS485.DSP
                     case ScriptType.UpgradeDone:
                         currCommand = Command.Parse(currScriptType);
 
-                        if (RequestFunction(psuType, currCommand, new byte[] { 0x00 }, 1, out receivedPacket))
+                        if (RequestFunction(device, currCommand, new byte[] { 0x00 }, 1, out receivedPacket))
                         {
                             if (IsCanAgent)
                             {
@@ -752,7 +752,7 @@ namespace EvbeDex.Bootloader.RS485.DSP
                         currCommand = Command.CheckPassword1;
                         ShowMessageCallback("\r\n           Wait power restore...\r\n");
 
-                        if (RequestFunction(psuType, currCommand, startPatternArray, startPatternArray.Length, out receivedPacket))
+                        if (RequestFunction(device, currCommand, startPatternArray, startPatternArray.Length, out receivedPacket))
                         {
                             ShowMessageCallback("Pass!!");
                             dictIndex = 0;
@@ -764,7 +764,7 @@ namespace EvbeDex.Bootloader.RS485.DSP
                     case ScriptType.CanAgentSummary:
                         currCommand = Command.Parse(currScriptType);
 
-                        if (RequestFunction(psuType, currCommand, dataCountArray, dataCountArray.Length, out receivedPacket))
+                        if (RequestFunction(device, currCommand, dataCountArray, dataCountArray.Length, out receivedPacket))
                         {
                             ParseCanAgentSummary(currCommand, receivedPacket.Payload.ToArray());
                             ShowMessageCallback("\r\nTransferred program memory successfully ★★★★★\r\n");
@@ -1001,8 +1001,8 @@ namespace EvbeDex.Bootloader.RS485.DSP
             byte[] tempPacket = packetFactory.Create(device, cmd, dataArray, length);
 
             byte[] received;
-            bool includedBoot = commPort.Send(tempPacket, tempPacket.Length, (int)cmd.ResponsePacketLength, out received);
-            if (!includedBoot)
+            bool isReceived = commPort.Send(tempPacket, tempPacket.Length, (int)cmd.ResponsePacketLength, out received);
+            if (!isReceived)
                 return false;
 
             bool returnPacketParsed = packetFactory.Parse(received, received.Length, out packetContent);
@@ -1011,7 +1011,7 @@ namespace EvbeDex.Bootloader.RS485.DSP
 
             bool commandTheSame = packetFactory.ValidateResponsePacket(device, cmd, replyCmd, packetContent);
 
-            return (includedBoot & returnPacketParsed & commandTheSame);
+            return (isReceived & returnPacketParsed & commandTheSame);
         }
 
         private bool CompareArray(byte[] array1, byte[] array2, int len)

@@ -256,14 +256,14 @@ namespace EvbeDex.Bootloader.RS485.PIC32
                 ShowMessageCallback("Check Device..." + Environment.NewLine);
                 ShowMessageCallback("           Send: 0xC1" + Environment.NewLine);
             }
-            byte[] sendData;
-            if (this.comPort.Send(this.checkCmdArray, 1, 2, out sendData))
+            byte[] rxBuffer;
+            if (this.comPort.Send(this.checkCmdArray, 1, 2, out rxBuffer))
             {
-                byte cpuFamily = sendData[1];
+                byte cpuFamily = rxBuffer[1];
 
                 if (isShowMsg)
                 {
-                    ShowMessageCallback(string.Format("           Receive: 0x{0}, 0x{1}" + Environment.NewLine, sendData[0].ToString("X2"), sendData[1].ToString("X2")));
+                    ShowMessageCallback(string.Format("           Receive: 0x{0}, 0x{1}" + Environment.NewLine, rxBuffer[0].ToString("X2"), rxBuffer[1].ToString("X2")));
                 }
 
                 if ((cpuFamily < 0x30) || (cpuFamily > 0x39 && cpuFamily < 0x41) || (cpuFamily > 0x5a))
