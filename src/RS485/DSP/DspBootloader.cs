@@ -360,7 +360,7 @@ namespace EvbeDex.Bootloader.RS485.DSP
                             ShowMessageCallback("\r\n           Fail!!\r\n");
                             retry = 0;
                             currScriptType = (ScriptType)((int)currScriptType + 1);
-                            if ((int)currScriptType < (int)ScriptType.CheckPassword1)
+                            if (currScriptType < ScriptType.CheckPassword1)
                             {
                                 prevScriptType = currScriptType;
                             }
@@ -532,7 +532,7 @@ namespace EvbeDex.Bootloader.RS485.DSP
                         if (fillHexRecordList.Count > 0)
                         {
                             var previous = fillHexRecordList[fillHexRecordList.Count - 1];
-                            var offset = (long)(records[i].Address - previous.Address) * 2;
+                            var offset = (records[i].Address - previous.Address) * 2;
                             var size = (int)(offset - previous.DataLength);
 
                             if (size > 0)
@@ -926,16 +926,13 @@ namespace EvbeDex.Bootloader.RS485.DSP
         {
             ResetDevice(devID);
 
-            bool cond = SendBootKey();
-            return cond;
+            return SendBootKey();
         }
 
         private bool SendBootKey()
         {
             byte[] tempPacket;
-            bool ret = commPort.Send(checkCmdArray, 1, 1 + 1, out tempPacket);
-
-            return ret;
+            return commPort.Send(checkCmdArray, 1, 1 + 1, out tempPacket);
         }
 
         private void ResetDevice(byte devID)
@@ -1001,7 +998,7 @@ namespace EvbeDex.Bootloader.RS485.DSP
             byte[] tempPacket = packetFactory.Create(device, cmd, dataArray, length);
 
             byte[] received;
-            bool isReceived = commPort.Send(tempPacket, tempPacket.Length, (int)cmd.ResponsePacketLength, out received);
+            bool isReceived = commPort.Send(tempPacket, tempPacket.Length, cmd.ResponsePacketLength, out received);
             if (!isReceived)
                 return false;
 

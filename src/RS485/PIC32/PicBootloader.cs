@@ -485,7 +485,7 @@ namespace EvbeDex.Bootloader.RS485.PIC32
                         }
                         this.progressPercentage += this.progressStep;
                         ChangeProcedureProgressCallback(ProcedureType.HexToMemory, (int)this.progressPercentage);
-                        waitCount = (byte)(waitCount + 1);
+                        waitCount++;
                         if (waitCount > totEraseIter)
                         {
                             ChangeProcedureProgressCallback(ProcedureType.HexToMemory, 0);

@@ -76,7 +76,7 @@ namespace EvbeDex.Bootloader.RS485.DSP.IntelHex
                 }
             }
 
-            cs = (byte)(((byte)(~cs)) + 1);
+            cs = (byte)(~cs + 1);
 
             return cs;
         }
