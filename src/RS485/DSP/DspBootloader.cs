@@ -661,7 +661,7 @@ namespace EvbeDex.Bootloader.RS485.DSP
                             {
                                 currScriptType = ScriptType.DataLoading;
                                 sumMemorySize = 0;
-                                delayTime = 10;
+                                delayTime = UPGRADE_COMMAND_INTERVAL;
                                 ShowMessageCallback("OK!!");
                                 ShowMessageCallback(String.Format("\r\n           {0}...", Command.DataLoading.Text));
                             }

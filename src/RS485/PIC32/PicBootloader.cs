@@ -43,7 +43,7 @@ namespace EvbeDex.Bootloader.RS485.PIC32
             this.picInfo.FlashMem = 0x80000;
             this.picInfo.BootloaderSize = 0x1000;
             this.picInfo.BlockSize = 0x80;
-            this.picInfo.EepromFlag = 0;
+            this.picInfo.EepromFlag = EEP_FILE_NONE;
         }
 
         public bool AssignComPort(ISyncSerialPort comPort)
